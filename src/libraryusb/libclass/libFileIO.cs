@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Runtime.InteropServices;
 
 
@@ -9,6 +10,12 @@ namespace libraryusb.libclass
         internal const string Dll32Path = @"data\usb_driver\M32\libusb-1.0.dll";
         internal const string Dll64Path = @"data\usb_driver\M64\libusb-1.0.dll";
         internal const int LIBUSB_PACK = 0;
+
+        static libFileIO()
+        {
+            NativeLibrary.SetDllImportResolver(typeof(libFileIO).Assembly, (name, assembly, searchPath) =>
+                NativeLibrary.Load(name.Replace('\\', Path.DirectorySeparatorChar), assembly, searchPath));
+        }
 
         [DllImport(Dll32Path, EntryPoint = "libusb_init")]
         static extern int Init1(ref LibUsbContext context);
