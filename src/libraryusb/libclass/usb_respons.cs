@@ -1,5 +1,3 @@
-using System;
-
 namespace libraryusb.libclass
 {
     public class usb_respons
