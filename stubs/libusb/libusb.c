@@ -2,13 +2,15 @@
  * It is not libusb: it exports only the calls that libFileIO imports, with the structures laid out
  * as libFileIO's structs declare them, and one more call for tests, usbstub_plug.
  * Its bus holds a root hub and some loopback devices (one unless usbstub_plug says otherwise):
- * what is written to bulk OUT 0x01 is queued and read back from bulk IN 0x81. */
+ * what is written to bulk OUT 0x01 is queued and read back from bulk IN 0x81.
+ * A device's interface is claimed by one handle at a time. */
 #include <stdlib.h>
 #include <string.h>
 
 #define ERROR_INVALID_PARAM -2
 #define ERROR_NO_DEVICE -4
 #define ERROR_NOT_FOUND -5
+#define ERROR_BUSY -6
 #define ERROR_TIMEOUT -7
 #define MAX_LOOPBACKS 8
 
@@ -62,14 +64,16 @@ static const struct interface loopback_interface = {&loopback_altsetting, 1};
 static const struct config_descriptor loopback_config = {9, 2, 32, 1, 1, 0, 0x80, 50, &loopback_interface};
 static const struct device_descriptor loopback_descriptor = {18, 1, 0x200, 0, 0, 0, 64, 0x1234, 0x5678, 0x100, 0, 0, 0, 1};
 
+struct handle;
+
 struct device {
     unsigned char *queue, *control;
     int queued, control_length;
+    struct handle *claimer;
 };
 
 struct handle {
     struct device *device;
-    int claimed;
 };
 
 static struct device bus[1 + MAX_LOOPBACKS]; /* bus[0] is the hub, the others loopbacks */
@@ -79,8 +83,10 @@ static int context;
 
 void usbstub_plug(int n)
 {
-    for (int i = 0; i <= MAX_LOOPBACKS; i++)
+    for (int i = 0; i <= MAX_LOOPBACKS; i++) {
         bus[i].queued = bus[i].control_length = 0;
+        bus[i].claimer = NULL;
+    }
     plugged = n < 0 ? 0 : n > MAX_LOOPBACKS ? MAX_LOOPBACKS : n;
 }
 
@@ -139,6 +145,8 @@ int libusb_open(struct device *dev, struct handle **handle)
 
 void libusb_close(struct handle *handle)
 {
+    if (handle->device->claimer == handle)
+        handle->device->claimer = NULL;
     free(handle);
 }
 
@@ -146,15 +154,17 @@ int libusb_claim_interface(struct handle *handle, int number)
 {
     if (number != 0)
         return ERROR_NOT_FOUND;
-    handle->claimed = 1;
+    if (handle->device->claimer && handle->device->claimer != handle)
+        return ERROR_BUSY;
+    handle->device->claimer = handle;
     return 0;
 }
 
 int libusb_release_interface(struct handle *handle, int number)
 {
-    if (number != 0 || !handle->claimed)
+    if (number != 0 || handle->device->claimer != handle)
         return ERROR_NOT_FOUND;
-    handle->claimed = 0;
+    handle->device->claimer = NULL;
     return 0;
 }
 
@@ -191,7 +201,7 @@ int libusb_bulk_transfer(struct handle *handle, unsigned char endpoint, unsigned
     *transferred = 0;
     if (NUMBER(dev) > plugged)
         return ERROR_NO_DEVICE;
-    if (!NUMBER(dev) || !handle->claimed || (endpoint & 0x7f) != 1)
+    if (!NUMBER(dev) || dev->claimer != handle || (endpoint & 0x7f) != 1)
         return ERROR_NOT_FOUND;
     if (endpoint == 0x01) {
         dev->queue = realloc(dev->queue, dev->queued + length);

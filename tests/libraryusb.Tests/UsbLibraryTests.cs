@@ -32,6 +32,14 @@ namespace libraryusb.Tests
             Assert.True(UsbLibrary.IsOpen());
             Assert.True(UsbLibrary.IsClose());
             Assert.False(UsbLibrary.usbwrite(new byte[] { 1, 2, 3 }));
+
+            deviceasync held = usb_service.FindAsync()[0];
+            Assert.True(held.connect());
+            Assert.False(UsbLibrary.IsOpen());
+            held.Dispose();
+
+            UsbLibrary.device = null;
+            Assert.False(UsbLibrary.usbwrite(new byte[] { 1, 2, 3 }));
         }
 
         [Fact]

@@ -71,7 +71,11 @@ namespace libraryusb.libclass
                     continue;
                 }
 
-                idevice[0].connect();
+                if (!idevice[0].connect())
+                {
+                    idevice[0].Dispose();
+                    return null;
+                }
                 usb_respons ipons = new usb_respons(idevice[0]);
                 return ipons;
             }
@@ -94,7 +98,7 @@ namespace libraryusb.libclass
             }
             catch (Exception ex)
             {
-                device.Dispose();
+                device?.Dispose();
                 Console.WriteLine("{0} failed, Error message: {1}{2}",
                     nameof(device.write),
                     ex.Message,
