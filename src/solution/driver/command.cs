@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using libraryusb.libclass;
 
 namespace libraryusb.libclass
 {
@@ -32,7 +31,6 @@ namespace libraryusb.libclass
 
         public static bool IsClose()
         {
-            bool status = false;
             if (wait != null)
             {
                 wait.Device.Dispose();
@@ -41,8 +39,7 @@ namespace libraryusb.libclass
             {
                 device.Dispose();
             }
-            status = true;
-            return status;
+            return true;
         }
 
 
@@ -76,8 +73,7 @@ namespace libraryusb.libclass
                     idevice[0].Dispose();
                     return null;
                 }
-                usb_respons ipons = new usb_respons(idevice[0]);
-                return ipons;
+                return new usb_respons(idevice[0]);
             }
         }
 
@@ -123,12 +119,11 @@ namespace libraryusb.libclass
             }
             catch (Exception ex)
             {
-                byte[] resos = null;
                 Console.WriteLine("{0} failed, Error message: {1}{2}",
                     nameof(device.readint),
                     ex.Message,
                     Environment.NewLine);
-                return resos;
+                return null;
             }
         }
     }
