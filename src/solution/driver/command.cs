@@ -46,49 +46,49 @@ namespace libraryusb.libclass
         static usb_respons waitusbasync()
         {
             int i = -1;
-            deviceasync[] idevice;
+            deviceasync[] devices;
             while (true)
             {
                 i++;
                 if (i > 50)
                     return null;
 
-                idevice = usb_service.FindAsync();
-                if (idevice.Length == 0)
+                devices = usb_service.FindAsync();
+                if (devices.Length == 0)
                 {
                     Thread.Sleep(1000);
                     continue;
                 }
 
-                if (idevice.Length > 1)
+                if (devices.Length > 1)
                 {
-                    foreach (deviceasync dev in idevice)
+                    foreach (deviceasync dev in devices)
                         dev.Dispose();
                     Thread.Sleep(1000);
                     continue;
                 }
 
-                if (!idevice[0].connect())
+                if (!devices[0].connect())
                 {
-                    idevice[0].Dispose();
+                    devices[0].Dispose();
                     return null;
                 }
-                return new usb_respons(idevice[0]);
+                return new usb_respons(devices[0]);
             }
         }
 
         public static bool usbwrite(byte[] command, int pktsize = 0x200000)
         {
-            int bytesleft = 0;
+            int offset = 0;
             int length;
             bool status = false;
             try
             {
-                while (bytesleft < command.Length)
+                while (offset < command.Length)
                 {
-                    length = Math.Min(pktsize, command.Length - bytesleft);
-                    device.write(command, bytesleft, length);
-                    bytesleft += length;
+                    length = Math.Min(pktsize, command.Length - offset);
+                    device.write(command, offset, length);
+                    offset += length;
                 }
                 status = true;
             }
@@ -105,15 +105,15 @@ namespace libraryusb.libclass
 
         public static byte[] usbread(int resplen, int pktsize = 0x200000)
         {
-            int bytesleft = 0;
+            int offset = 0;
             int length;
             byte[] response = new byte[resplen];
             try
             {
-                while (bytesleft < resplen)
+                while (offset < resplen)
                 {
-                    length = Math.Min(pktsize, resplen - bytesleft);
-                    bytesleft += device.readint(response, bytesleft, length);
+                    length = Math.Min(pktsize, resplen - offset);
+                    offset += device.readint(response, offset, length);
                 }
                 return response;
             }
