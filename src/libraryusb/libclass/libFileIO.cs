@@ -277,14 +277,10 @@ namespace libraryusb.libclass
 
             public T Get()
             {
-                var b = pointer == IntPtr.Zero;
-
-                if (b)
+                if (pointer == IntPtr.Zero)
                     throw new ArgumentException("Pointer is null");
 
-                var a = (T)Marshal.PtrToStructure(pointer, typeof(T));
-
-                return a;
+                return (T)Marshal.PtrToStructure(pointer, typeof(T));
             }
 
             public T[] Get(int count)
